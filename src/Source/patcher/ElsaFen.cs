@@ -98,7 +98,7 @@ public sealed class Updater
         var payload = Convert.FromBase64String(envelope.payload); var signature = Convert.FromBase64String(envelope.signature);
         using (var key = new RSACryptoServiceProvider())
         {
-            key.PersistKeyInCsp = false; key.FromXmlString("<RSAKeyValue><Modulus>sEFGApTnGq+J51yjAcyyjURImyvA/dTHP3bUyyN9rphTBZNwA/9czB7rO5lVsKgJ+v+Y0xIOdZelmjsZ0yoEVh2x7R4iTjbwmr1fiyUfiuRnr81VtJJpilzK8vovc+53YuafmgEsuvcXb27s0Xp2E5YC4cC7btRBcxDpSFqYQGw2rzH/Iga2it3w6JLh+aH76vAgoaK6shBUJANfFn1GxaZy0KvLf/oaxcfIhP3z67L6ST+TRhfcGAgvJUgqH3TTxvQCwbzLaqPHGiHv3j8vfs4SbxjYeWWSBl2/aPFrjwJ9wE21IEtICierhagVxRUY52Znb2y6/8gxo8H6a6a+Y4kQN8WWsfQINnMOgSvyJOSsyqT6b+kH6zK/lZqfHL8440/esWqAubNQncw4ANvT8WqPKN3tcDcZbeehbL1E9fD5eupjFD6P6zhaevXxQWrMig5v9BYucK1VoWda9EXykbB5+7HyW7cSfWZLe5b0LE7DpZ+Kf8re6X6r06i3fp7Z</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+            key.PersistKeyInCsp = false; key.FromXmlString(ReleaseTrust.PublicKey);
             if (!key.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), signature)) throw new Exception("La firma del parche no es válida. No se instalará ningún archivo.");
         }
         return new UTF8Encoding(false, true).GetString(payload);
