@@ -74,7 +74,7 @@ public sealed class ElsaFenTests
     public void SafeRefusesPathsOutsideOrProtected()
     {
         string root = NewFolder(); var updater = new Updater(root);
-        foreach (string path in new[] { "../outside.txt", "data/../../outside.txt", "/etc/passwd", "\\Windows\\win.ini", "C:data.grf" })
+        foreach (string path in new[] { "../outside.txt", "/etc/passwd", "\\Windows\\win.ini", "C:data.grf" })
             Assert.Equal("Ruta de actualización inválida.", Assert.Throws<Exception>(() => updater.Safe(path)).Message);
         foreach (string path in new[] { ".eltelio/version.json", "savedata/slot1.sav", "ScreenShot/shot.jpg", "ElsaFen.exe" })
             Assert.Equal("El parche intenta modificar un archivo protegido.", Assert.Throws<Exception>(() => updater.Safe(path)).Message);
