@@ -57,7 +57,7 @@ public sealed class Updater
     public volatile bool Cancel;
     private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 16000000 };
     public Updater(string root) { Root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; }
-    private void Stop(){ if (Cancel) throw new OperationCanceledException("Actualización cancelada. Puedes reintentarlo cuando quieras."); }
+    private void ThrowIfCanceled(){ if (Cancel) throw new OperationCanceledException("Actualización cancelada. Puedes reintentarlo cuando quieras."); }
     public static string Hash(string path){ using (var fs = File.OpenRead(path)) using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(fs)).Replace("-","").ToLowerInvariant(); }
     public string Safe(string path)
     {
@@ -135,7 +135,7 @@ public sealed class Updater
         if (current > feed.patches.Max(p => p.id)) throw new Exception("El servidor ofrece una versión anterior. Inténtalo más tarde.");
         foreach (var p in feed.patches.OrderBy(p => p.id).Where(p => p.id > current))
         {
-            Stop(); Validate(p);
+            ThrowIfCanceled(); Validate(p);
             if (new DriveInfo(Path.GetPathRoot(Root)).AvailableFreeSpace < p.files.Sum(f => f.size) * 2 + p.size + 104857600) throw new Exception("No hay espacio suficiente para actualizar y guardar una copia de recuperación.");
             string zip = Path.Combine(working, "patch-" + p.id + ".zip"); Download(p, zip); Apply(p, zip);
             string tmp = ver + ".new"; File.WriteAllText(tmp, this.json.Serialize(new LocalVersion { last_patch=p.id }), Encoding.UTF8);
@@ -166,10 +166,10 @@ public sealed class Updater
             using (var input = r.GetResponseStream()) using (var output = new FileStream(part, done > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write))
             {
                 byte[] buffer = new byte[128 * 1024]; long total=done; int n; var sw=Stopwatch.StartNew(); long last=0;
-                while ((n = input.Read(buffer, 0, buffer.Length)) > 0) { Stop(); total += n; if (total>p.size) throw new Exception("Tamaño de descarga incorrecto."); output.Write(buffer, 0, n); if(sw.ElapsedMilliseconds-last>250){ Notify("eltelioDownload", new object[]{total,p.size,(total-done)/Math.Max(1,sw.Elapsed.TotalSeconds),p.version}); last=sw.ElapsedMilliseconds; } }
+                while ((n = input.Read(buffer, 0, buffer.Length)) > 0) { ThrowIfCanceled(); total += n; if (total>p.size) throw new Exception("Tamaño de descarga incorrecto."); output.Write(buffer, 0, n); if(sw.ElapsedMilliseconds-last>250){ Notify("eltelioDownload", new object[]{total,p.size,(total-done)/Math.Max(1,sw.Elapsed.TotalSeconds),p.version}); last=sw.ElapsedMilliseconds; } }
             }
         }
-        Stop(); Notify("eltelioVerifying", new object[]{p.version}); if (new FileInfo(part).Length != p.size || !Hash(part).Equals(p.sha256, StringComparison.OrdinalIgnoreCase)) { File.Delete(part); throw new Exception("El parche no pasó la verificación. Reintenta la descarga."); }
+        ThrowIfCanceled(); Notify("eltelioVerifying", new object[]{p.version}); if (new FileInfo(part).Length != p.size || !Hash(part).Equals(p.sha256, StringComparison.OrdinalIgnoreCase)) { File.Delete(part); throw new Exception("El parche no pasó la verificación. Reintenta la descarga."); }
         if (File.Exists(zip)) File.Delete(zip); File.Move(part, zip);
     }
     public void Apply(ReleasePatch p, string zip)
@@ -185,14 +185,14 @@ public sealed class Updater
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase); int done=0;
             foreach (var e in archive.Entries)
             {
-                Stop(); string relative = e.FullName.Replace('\\','/');
+                ThrowIfCanceled(); string relative = e.FullName.Replace('\\','/');
                 ReleaseFile spec; if (!seen.Add(relative) || !expected.TryGetValue(relative, out spec) || e.Length != spec.size) throw new Exception("Archivo inesperado dentro del parche.");
                 Safe(relative); string target = Path.Combine(stage, relative.Replace('/', Path.DirectorySeparatorChar)); Directory.CreateDirectory(Path.GetDirectoryName(target)); e.ExtractToFile(target);
                 if (Hash(target) != spec.sha256.ToLowerInvariant()) throw new Exception("Verificación fallida: " + relative);
                 Notify("patchingStatusInstalling", new object[]{++done,p.files.Count});
             }
         }
-        Stop(); if (GameRunning()) throw new Exception("Cierra el juego para instalar el parche.");
+        ThrowIfCanceled(); if (GameRunning()) throw new Exception("Cierra el juego para instalar el parche.");
         Directory.CreateDirectory(rollback); var backed=new List<string>();
         try
         {
