@@ -55,7 +55,7 @@ public sealed class Updater
     public readonly string Root;
     public Action<string, object[]> Notify = delegate { };
     public volatile bool Cancel;
-    private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 16000000 };
+    private readonly JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = 16000000 };
     public Updater(string root) { Root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; }
     private void ThrowIfCanceled(){ if (Cancel) throw new OperationCanceledException("Actualización cancelada. Puedes reintentarlo cuando quieras."); }
     public static string Hash(string path){ using (var fs = File.OpenRead(path)) using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(fs)).Replace("-","").ToLowerInvariant(); }
@@ -127,18 +127,18 @@ public sealed class Updater
         if ((File.GetAttributes(working) & FileAttributes.ReparsePoint) != 0) throw new Exception("La carpeta de actualización no puede ser un enlace.");
         string json; using (var r = Response(new Uri(FeedURL), 0)) using (var s = new StreamReader(r.GetResponseStream(), Encoding.UTF8)) { char[] b=new char[8192]; var sb=new StringBuilder(); int n; while((n=s.Read(b,0,b.Length))>0){ if(sb.Length+n>24000000) throw new Exception("Manifiesto demasiado grande.");sb.Append(b,0,n);} json=VerifyFeed(sb.ToString()); }
         if(json.Length>16000000) throw new Exception("Lista de actualizaciones demasiado grande.");
-        var feed = this.json.Deserialize<ReleaseFeed>(json);
+        var feed = serializer.Deserialize<ReleaseFeed>(json);
         if (feed == null || feed.schema != 1 || feed.patches == null || feed.patches.Count == 0 || feed.patches.Count > 10000) throw new Exception("Lista de actualizaciones inválida.");
         if (feed.patches.Select(p => p.id).Distinct().Count() != feed.patches.Count || feed.patches.Any(p => p.id <= 0)) throw new Exception("Versiones de parche inválidas.");
         string ver = Path.Combine(working, "version.json"); int current = 0;
-        if (File.Exists(ver)) try { current = this.json.Deserialize<LocalVersion>(File.ReadAllText(ver)).last_patch; } catch { current = 0; }
+        if (File.Exists(ver)) try { current = serializer.Deserialize<LocalVersion>(File.ReadAllText(ver)).last_patch; } catch { current = 0; }
         if (current > feed.patches.Max(p => p.id)) throw new Exception("El servidor ofrece una versión anterior. Inténtalo más tarde.");
         foreach (var p in feed.patches.OrderBy(p => p.id).Where(p => p.id > current))
         {
             ThrowIfCanceled(); Validate(p);
             if (new DriveInfo(Path.GetPathRoot(Root)).AvailableFreeSpace < p.files.Sum(f => f.size) * 2 + p.size + 104857600) throw new Exception("No hay espacio suficiente para actualizar y guardar una copia de recuperación.");
             string zip = Path.Combine(working, "patch-" + p.id + ".zip"); Download(p, zip); Apply(p, zip);
-            string tmp = ver + ".new"; File.WriteAllText(tmp, this.json.Serialize(new LocalVersion { last_patch=p.id }), Encoding.UTF8);
+            string tmp = ver + ".new"; File.WriteAllText(tmp, serializer.Serialize(new LocalVersion { last_patch=p.id }), Encoding.UTF8);
             if (File.Exists(ver)) File.Replace(tmp, ver, null); else File.Move(tmp, ver); File.Delete(zip); current = p.id;
         }
         if (!File.Exists(Path.Combine(Root, "Ragexe_patched.exe")) || !File.Exists(Path.Combine(Root,"data.grf")) || !File.Exists(Path.Combine(Root,"rdata.grf"))) throw new Exception("Faltan archivos base. Completa la instalación de Eltelio RO.");
