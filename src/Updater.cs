@@ -7,10 +7,8 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 public sealed class ReleaseFile
 {
@@ -113,7 +111,7 @@ public sealed class Updater
             IntPtr handle = OpenProcess(QueryLimitedInformation, false, process.Id);
             try
             {
-                var path = new System.Text.StringBuilder(32768); int size = path.Capacity;
+                var path = new StringBuilder(32768); int size = path.Capacity;
                 if (handle != IntPtr.Zero && QueryFullProcessImageName(handle, 0, path, ref size) && Path.GetFullPath(path.ToString()).Equals(game, StringComparison.OrdinalIgnoreCase)) return true;
             }
             finally { if (handle != IntPtr.Zero) CloseHandle(handle); }
@@ -217,7 +215,7 @@ public sealed class Updater
     private static extern IntPtr OpenProcess(int access, bool inherit, int id);
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool QueryFullProcessImageName(IntPtr process, int flags, System.Text.StringBuilder path, ref int size);
+    private static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder path, ref int size);
 
     [DllImport("kernel32.dll")]
     private static extern bool CloseHandle(IntPtr handle);
